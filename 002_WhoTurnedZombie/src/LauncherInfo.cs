@@ -80,7 +80,7 @@ namespace WhoTurnedZombie
         // Where "the Desktop" actually is. Reading %USERPROFILE% alone would
         // give C:\Users\<name>\Desktop, but that is wrong whenever Windows has
         // the Desktop folder redirected or has been switched to another language.
-        private static string[] DesktopDirs()
+        internal static string[] DesktopDirs()
         {
             return new string[] {
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
@@ -89,7 +89,7 @@ namespace WhoTurnedZombie
             };
         }
 
-        private static string MenuDir()
+        internal static string MenuDir()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "Who Turned Zombie");
         }
@@ -253,6 +253,7 @@ namespace WhoTurnedZombie
                 try { string s = Path.Combine(desk, "WTZ Launcher.lnk"); if (File.Exists(s)) File.Delete(s); }
                 catch { }
             }
+            try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\WhoTurnedZombie", false); } catch { }
             string data = GamePaths.AppData();
             try
             {
