@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Threading;
+using Theme = WhoTurnedZombie.BrandArt;
 
 namespace WtzSetup
 {
@@ -42,9 +43,9 @@ namespace WtzSetup
             ShowInTaskbar = true;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
 
-            poster = Theme.Image("WtzPoster.jpg");
-            logo = Theme.Image("WtzLogo.png");
-            mascot = Theme.Image("WtzMascot.png");
+            poster = Theme.Embedded("WtzPoster.jpg");
+            logo = Theme.Embedded("WtzLogo.png");
+            mascot = Theme.Embedded("WtzMascot.png");
             update = Installer.AlreadyInstalled();
 
             int x = 330, cw = W - x - 34;
@@ -230,7 +231,7 @@ namespace WtzSetup
                 g.FillRectangle(pb, 0, 0, Art, H);
             // The gradient is one pixel wider than the band it fills, which avoids a visible seam
             // at the band's right edge.
-            using (LinearGradientBrush fb = new LinearGradientBrush(new Rectangle(Art - 90, 0, 91, H), Color.FromArgb(0, Theme.Night), Theme.Night, 0))
+            using (LinearGradientBrush fb = new LinearGradientBrush(new Rectangle(Art - 90, 0, 91, H), Color.FromArgb(0, Theme.Night), Theme.Night, 0f))
                 g.FillRectangle(fb, Art - 90, 0, 91, H);
 
             int x = 330, cw = W - x - 34;
