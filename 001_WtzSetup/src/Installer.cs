@@ -10,7 +10,7 @@ namespace WtzSetup
     // code for the install folder, the icon and the shortcuts.
     public static class Installer
     {
-        private const string Payload = GamePaths.LauncherExe;
+        private const string Payload = "WTZ Launcher.exe";
         private const string AppsKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\WhoTurnedZombie";
 
         public static string InstallDir()

@@ -15,7 +15,7 @@ namespace WhoTurnedZombie
     // server list, shortcuts, and the windows the game opens in.
     public static class GamePaths
     {
-        public const string LauncherExe = "WTZ Launcher.exe";
+        private const string LauncherExe = "WTZ Launcher.exe";
 
         // Why the last EnsureServer failed, for the message the launcher shows.
         public static string LastServerError;

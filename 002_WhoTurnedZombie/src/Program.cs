@@ -6,7 +6,7 @@ namespace WhoTurnedZombie
     static class Program
     {
         [STAThread]
-        static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             // The command of the Windows Settings > Apps entry that the setup writes.
             if (Array.IndexOf(args, "--uninstall") >= 0) { LauncherInfo.Uninstall(false); return; }
