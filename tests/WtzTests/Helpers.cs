@@ -154,8 +154,8 @@ namespace WtzTests
             Application.Run(form);
         }
 
-        // Once a window of type T is open (a dialog a click opens), runs ACT on its thread.
-        public static void When<T>(Action<T> act) where T : Form
+        // Once a window of type T (titled TITLE, if given) is open, such as a dialog a click opens, runs ACT on its thread.
+        public static void When<T>(Action<T> act, string title = null) where T : Form
         {
             new Thread(() =>
             {
@@ -163,7 +163,7 @@ namespace WtzTests
                 {
                     Thread.Sleep(100);
                     T f = null;
-                    try { f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible); } catch { }
+                    try { f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && (title == null || x.Text == title)); } catch { }
                     if (f == null) continue;
                     f.BeginInvoke((MethodInvoker)delegate
                     {
