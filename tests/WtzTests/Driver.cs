@@ -9,7 +9,7 @@ namespace WtzTests
     // The launcher's root is the folder of the running program. To try the window as a host copy or
     // an installed copy, a test copies this program beside "WTZ Launcher.exe" into such a folder and
     // runs it:  WtzTests.exe "<button>" <report file>. It opens the launcher window, clicks the
-    // button, waits for the status line to change, then writes every label and button text and
+    // button, waits for the status line to change and any wait to end, then writes every label and button text and
     // the clipboard to the report file.
     static class Driver
     {
@@ -24,7 +24,7 @@ namespace WtzTests
                     Label status = Ui.Status(form);
                     string before = status.Text;
                     Ui.Find<Button>(form, args[0]).PerformClick();
-                    Ui.Until(() => status.Text != before, 20000);
+                    Ui.Until(() => status.Text != before && !form.UseWaitCursor, 20000);
                     string[] texts = Ui.All<Control>(form).Where(c => c is Label || c is Button).Select(c => c.Text).ToArray();
                     File.WriteAllLines(args[1], texts.Concat(new[] { "clipboard=" + Clipboard.GetText() }).ToArray());
                     form.Close();

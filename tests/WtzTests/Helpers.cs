@@ -87,6 +87,7 @@ namespace WtzTests
             psi.EnvironmentVariables["WTZ_PORT"] = port.ToString();
             Process p = Process.Start(psi);
             Assert.True(Ui.Until(() => LauncherInfo.Fetch("http://" + host + ":" + port + "/health", 500) != null, 10000), "server stand-in did not start");
+            Assert.False(p.HasExited, "another server holds " + host + ":" + port);
             return p;
         }
 
@@ -96,24 +97,23 @@ namespace WtzTests
             p.Dispose();
         }
 
-        // Game servers that a launcher started in ROOT (their working folder).
-        public static void StopServersIn(string root)
+        // Game servers that a launcher started for this test: they carry its data folder in their environment.
+        public static void StopServersFor(Sandbox box)
         {
             foreach (Process p in Process.GetProcessesByName("node"))
             {
                 try
                 {
-                    if (System.IO.File.Exists("/proc/" + p.Id + "/cwd/../" + Path.GetFileName(root) + "/server.js")) { p.Kill(); p.WaitForExit(5000); }
+                    if (System.IO.File.ReadAllText("/proc/" + p.Id + "/environ").Contains("XDG_DATA_HOME=" + box.Data + "\0")) { p.Kill(); p.WaitForExit(5000); }
                 }
                 catch { }
             }
         }
 
-        // Runs a program of the product under Mono with its own data folder, bounded.
-        public static bool Mono(string exe, string args, string data, int seconds)
+        // Runs a program of the product under Mono, in the test's data folder and with cmd.exe on PATH, bounded.
+        public static bool Mono(string exe, string args, int seconds)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
-            psi.EnvironmentVariables["XDG_DATA_HOME"] = data;
             psi.EnvironmentVariables["PATH"] = Path.GetDirectoryName(File("cmd.exe")) + ":" + psi.EnvironmentVariables["PATH"];
             using (Process p = Process.Start(psi))
             {

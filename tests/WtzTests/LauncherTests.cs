@@ -29,7 +29,7 @@ namespace WtzTests
             string bin = AppDomain.CurrentDomain.BaseDirectory, report = Path.Combine(box.Dir, "report.txt");
             Directory.CreateDirectory(folder);
             foreach (string f in new[] { "WTZ Launcher.exe", "WtzTests.exe" }) File.Copy(Path.Combine(bin, f), Path.Combine(folder, f), true);
-            Assert.True(Stubs.Mono(Path.Combine(folder, "WtzTests.exe"), "\"" + button + "\" \"" + report + "\"", box.Data, 60));
+            Assert.True(Stubs.Mono(Path.Combine(folder, "WtzTests.exe"), "\"" + button + "\" \"" + report + "\"", 60));
             return File.ReadAllLines(report);
         }
 
