@@ -49,7 +49,6 @@ namespace WtzTests
             string client = Path.Combine(GamePaths.InstallDir(), "client", "Who Turned Zombie.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(client));
             File.Copy(Stubs.File("Who Turned Zombie.exe"), client);
-            Stubs.Chmod(client);
             return Path.Combine(Path.GetDirectoryName(client), "opened.txt");
         }
 
@@ -71,11 +70,6 @@ namespace WtzTests
             for (DirectoryInfo d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
                 if (System.IO.File.Exists(Path.Combine(d.FullName, "stubs", name))) return Path.Combine(d.FullName, "stubs", name);
             throw new FileNotFoundException(name);
-        }
-
-        public static void Chmod(string file)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo("chmod", "+x \"" + file + "\"") { UseShellExecute = false })) p.WaitForExit();
         }
 
         // The game server stand-in in FOLDER on HOST:PORT, ready once its health answers.
