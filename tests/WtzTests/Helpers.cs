@@ -27,12 +27,15 @@ namespace WtzTests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
             Environment.CurrentDirectory = Path.Combine(Dir, "cwd");
             if (Directory.Exists(Desktop)) Directory.Delete(Desktop, true);
-            // A quiet start: the install offer was already made and the official server is a closed port.
+            // A quiet start: the install offer was already made, the theme is off (without a sound card
+            // Mono's player spins a core until stopped) and the official server is a closed port.
             Write(Path.Combine(GamePaths.AppData(), "install-asked.txt"), "asked");
+            Write(MusicFile, "off");
             LauncherInfo.SetText("official", "http://127.0.0.2:9");
         }
 
         public string Data { get { return Path.Combine(Dir, "data"); } }
+        public static string MusicFile { get { return Path.Combine(GamePaths.AppData(), "launcher-music.txt"); } }
         public static string Desktop { get { return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); } }
         public static string StartMenuLink { get { return Path.Combine(LauncherInfo.MenuDir(), "WTZ Launcher.lnk"); } }
 
@@ -80,7 +83,9 @@ namespace WtzTests
             psi.EnvironmentVariables["WTZ_HOST"] = host;
             psi.EnvironmentVariables["WTZ_PORT"] = port.ToString();
             Process p = Process.Start(psi);
-            Assert.True(Ui.Until(() => LauncherInfo.Fetch("http://" + host + ":" + port + "/health", 500) != null, 10000), "server stand-in did not start");
+            bool up = Ui.Until(() => LauncherInfo.Fetch("http://" + host + ":" + port + "/health", 500) != null, 10000);
+            if (!up) Stop(p);
+            Assert.True(up, "server stand-in did not start");
             Assert.False(p.HasExited, "another server holds " + host + ":" + port);
             return p;
         }

@@ -171,6 +171,7 @@ namespace WtzTests
         {
             using (new Sandbox())
             {
+                File.Delete(Sandbox.MusicFile);
                 Ui.Sta(() =>
                 {
                     LauncherForm form = new LauncherForm();
