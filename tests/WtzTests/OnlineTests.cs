@@ -64,9 +64,10 @@ namespace WtzTests
                     });
                 });
                 Assert.True(Ui.Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, 5000));
+                // The two clients run side by side, so either may record its line first.
                 string[] profiles = { "client-profile", "player2-profile" };
                 Assert.Equal(profiles.Select(p => "http://203.0.113.10:3780/?app=1 --profile " + Path.Combine(GamePaths.AppData(), p) + " --fullscreen"),
-                    File.ReadAllLines(opened));
+                    File.ReadAllLines(opened).OrderBy(l => l));
                 Assert.Equal("http://203.0.113.10:3780", GamePaths.ReadServer(GamePaths.Root()));
             }
         }
