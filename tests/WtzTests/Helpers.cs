@@ -138,16 +138,21 @@ namespace WtzTests
             lock (failures) if (failures.Count > 0) ExceptionDispatchInfo.Capture(failures[0]).Throw();
         }
 
-        // Shows FORM, runs STEP once it is on screen, then closes it.
-        public static void Show(Form form, Action step)
+        // Shows FORM, runs STEP once it is on screen, then closes it; or, given CLOSESWITHIN, leaves it that many
+        // milliseconds to close itself. That wait is in the outer loop, not in Until: Mono's DoEvents eats the quit
+        // that a main form posts when it closes inside it, and Application.Run would never return.
+        public static void Show(Form form, Action step, int closesWithin = 0)
         {
             form.Shown += delegate
             {
                 form.BeginInvoke((MethodInvoker)delegate
                 {
                     try { step(); }
-                    catch (Exception e) { lock (failures) failures.Add(e); }
-                    if (!form.IsDisposed) form.Close();
+                    catch (Exception e) { lock (failures) failures.Add(e); closesWithin = 0; }
+                    if (closesWithin == 0) { if (!form.IsDisposed) form.Close(); return; }
+                    System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = closesWithin };
+                    t.Tick += delegate { t.Stop(); lock (failures) failures.Add(new Exception("the window did not close itself")); form.Close(); };
+                    t.Start();
                 });
             };
             Application.Run(form);

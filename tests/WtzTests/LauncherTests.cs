@@ -206,8 +206,7 @@ namespace WtzTests
                         Ui.Find<Button>(form, "Settings").PerformClick();
                         Assert.True(File.Exists(Link(Sandbox.Desktop)));
                         Ui.Find<Button>(form, "PLAY").PerformClick();
-                        Assert.True(Ui.Until(() => form.IsDisposed, 10000), "close-on-play left the launcher open");
-                    });
+                    }, 10000);
                 });
                 Assert.True(LauncherInfo.GetOption("close-on-play", false));
                 Assert.Equal("http://127.0.0.2:9/?app=1 --profile " + Path.Combine(GamePaths.AppData(), "client-profile"), File.ReadAllText(opened).Trim());
