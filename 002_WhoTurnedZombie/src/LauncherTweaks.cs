@@ -44,8 +44,8 @@ namespace WhoTurnedZombie
             decline.Text = "Decline"; decline.Location = new Point(392, 546); decline.Size = new Size(140, 40);
             decline.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             BrandArt.StyleButton(decline, BrandArt.Ghost, BrandArt.Paper);
-            // The button is hidden but is still the CancelButton, so Esc closes the page with
-            // DialogResult.No while Close returns Yes.
+            // The button is hidden, and a hidden button cannot be clicked, so ProcessDialogKey closes
+            // the page on Esc with the CancelButton's DialogResult.No while Close returns Yes.
             decline.DialogResult = DialogResult.No; decline.Visible = false;
             this.Controls.Add(decline);
 
@@ -64,6 +64,12 @@ namespace WhoTurnedZombie
         /// fitted size.
         /// </summary>
         protected override void OnLoad(EventArgs e) { GamePaths.FitToScreen(this); base.OnLoad(e); }
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData != Keys.Escape) return base.ProcessDialogKey(keyData);
+            this.DialogResult = this.CancelButton.DialogResult;
+            return true;
+        }
     }
 
     // The settings window carries repair / bug report / check / uninstall, and the launcher size.

@@ -42,6 +42,15 @@ namespace WtzTests
                 Ui.When<TermsForm>(f => f.Close());
                 Ui.Sta(() => Program.Main(new string[0]));
                 Assert.False(LauncherInfo.TermsAccepted());
+                // Esc goes as a key press does: the message loop hands its WM_KEYDOWN to the focused control first.
+                Ui.When<TermsForm>(f =>
+                {
+                    Message esc = Message.Create(f.ActiveControl.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero);
+                    f.ActiveControl.PreProcessMessage(ref esc);
+                    Assert.Equal(DialogResult.No, f.DialogResult);
+                });
+                Ui.Sta(() => Program.Main(new string[0]));
+                Assert.False(LauncherInfo.TermsAccepted());
 
                 bool launcher = false;
                 Ui.When<TermsForm>(f => Ui.Find<Button>(f, "Close").PerformClick());
