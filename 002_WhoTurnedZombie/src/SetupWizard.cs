@@ -152,10 +152,10 @@ namespace WhoTurnedZombie
 
         private void PlayNow(object sender, EventArgs e)
         {
-            // A friend's host address is remembered - they do not have to press SAVE first.
+            // A friend's host address is remembered and made active - they do not have to press SAVE first.
             if (urlBox.Text != null && GamePaths.LooksLikeAddress(urlBox.Text))
             {
-                try { GamePaths.AddServer(nameBox.Text, urlBox.Text); } catch { }
+                try { GamePaths.SetActive(root, GamePaths.AddServer(nameBox.Text, urlBox.Text)); } catch { }
             }
             string game = GamePaths.GameExe(root);
             if (File.Exists(game) && !string.Equals(game, Application.ExecutablePath, StringComparison.OrdinalIgnoreCase))

@@ -267,7 +267,8 @@ namespace WtzTests
             using (new Sandbox())
             {
                 LauncherInfo.AcceptTerms();
-                string status = null;
+                string exe = Path.Combine(GamePaths.InstallDir(), "WTZ Launcher.exe");
+                string status = null, selected = null;
                 Ui.When<SetupWizard>(w =>
                 {
                     Button play = Ui.Find<Button>(w, "PLAY");
@@ -277,15 +278,20 @@ namespace WtzTests
                     fields[1].Text = "203.0.113.10:3780";
                     Ui.Find<Button>(w, "SAVE SERVER").PerformClick();
                     status = Ui.All<Label>(w).Last().Text;
-                    w.Close();
+                    // PLAY takes a typed address without SAVE; with no installed copy to start, the launcher opens here.
+                    Assert.True(File.Exists(exe));
+                    File.Delete(exe);
+                    fields[0].Text = "Ben's house";
+                    fields[1].Text = "198.51.100.7:3780";
+                    play.PerformClick();
                 });
+                Ui.When<LauncherForm>(l => { selected = ((GameServer)Ui.All<ListBox>(l).Single().SelectedItem).Name; l.Close(); });
                 Ui.Sta(() => Program.Main(new[] { "--setup" }));
                 Assert.Equal("Saved Anna's house → http://••••••:3780. PLAY uses this server.", status);
-                string exe = Path.Combine(GamePaths.InstallDir(), "WTZ Launcher.exe");
-                Assert.True(File.Exists(exe));
+                Assert.Equal("Ben's house", selected);
                 Assert.Equal(exe, LinkTarget(Link(Sandbox.Desktop)));
                 Assert.Equal(exe, LinkTarget(Sandbox.StartMenuLink));
-                Assert.Equal("http://203.0.113.10:3780", GamePaths.LoadServers().Last().Url);
+                Assert.Equal(new[] { "http://203.0.113.10:3780", "http://198.51.100.7:3780" }, GamePaths.LoadServers().Skip(1).Select(s => s.Url));
             }
         }
     }
