@@ -186,9 +186,8 @@ namespace WhoTurnedZombie
             if (GamePaths.CanHost(GamePaths.Root())) { MessageBox.Show(this, "This is the owner's copy (it is built from the game files, not patched).", "Updates"); return; }
             // The try swallows every exception, so the cursor is always put back on the next line.
             this.Cursor = Cursors.WaitCursor; bool changed = false; string reason = null;
-            // Any exception counts as "nothing changed". With a null reason the user is then told
-            // they have the latest version.
-            try { reason = Patcher.CheckAndApply(out changed); } catch { reason = null; changed = false; }
+            // Any exception counts as "nothing changed", and the user is told the check failed.
+            try { reason = Patcher.CheckAndApply(out changed); } catch (Exception ex) { reason = "The update check failed: " + ex.Message; changed = false; }
             this.Cursor = Cursors.Default;
             // Restart runs only after the user dismisses the message, so they always see why the
             // launcher closes.
