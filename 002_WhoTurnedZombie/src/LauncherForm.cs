@@ -76,7 +76,6 @@ namespace WhoTurnedZombie
           Controls.Add(mp);
         }
         kicker.Location = new Point(28, 30);
-        kicker.Text = "BRIGHTFIELD STUDIO PRESENTS";
         Label brandTitle = new Label();
         brandTitle.Text = "WTZ Launcher";
         brandTitle.Font = new Font("Segoe UI Black", 20f, FontStyle.Bold);
@@ -190,9 +189,9 @@ namespace WhoTurnedZombie
       AddBtn("Second window", 650, 526, 150, BrandArt.Ghost, BrandArt.Paper, SecondWindow);
       AddBtn("About", 812, 526, 144, BrandArt.Ghost, BrandArt.Paper, ShowAbout);
 
-      string setupLabel = GamePaths.CommunityLabel(root, "label", "Join our Discord");
-      string setupBadge = GamePaths.CommunityLabel(root, "badge", "Ideas & bug reports");
-      AddBtn(setupLabel + "  ·  " + setupBadge,
+      string communityLabel = GamePaths.CommunityLabel(root, "label", "Join our Discord");
+      string communityBadge = GamePaths.CommunityLabel(root, "badge", "Ideas & bug reports");
+      AddBtn(communityLabel + "  ·  " + communityBadge,
         24, 582, 420, BrandArt.Discord, Color.White, OpenDiscord);
       Label bugNote = new Label();
       bugNote.Text = GamePaths.CommunityLabel(root, "blurb", "Join us on Discord - share ideas and report bugs.");
@@ -367,15 +366,14 @@ namespace WhoTurnedZombie
       if (s == null) { MessageBox.Show(this, "Add a server first, or pick This PC.", "Who Turned Zombie?"); return; }
       GamePaths.SetActive(root, s);
       string url = GamePaths.Normalize(s.Url);
-      GameServer target = s;
       // Remote servers open directly with no server start; only local play goes through
       // StartServerThen.
       if (!GamePaths.IsLocal(url))
       {
-        status.Text = "Joining " + target.Name + "…";
+        status.Text = "Joining " + s.Name + "…";
         StopMusic();
         GamePaths.OpenWindow(url + "/?app=1", "client-profile");
-        status.Text = "Playing on " + target.Name + ".";
+        status.Text = "Playing on " + s.Name + ".";
         CloseIfWanted();
         return;
       }
