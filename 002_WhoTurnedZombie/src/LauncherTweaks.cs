@@ -35,9 +35,8 @@ namespace WhoTurnedZombie
             box.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             // A multiline TextBox only breaks lines on CRLF. Turning CRLF into LF first means
             // existing CRLF pairs are not doubled when every LF becomes Environment.NewLine.
-            string txt = LauncherInfo.Embedded("WtzLegal.txt", "Terms and Privacy: see the Terms and Privacy pages in the game menu.")
+            box.Text = LauncherInfo.Embedded("WtzLegal.txt", "Terms and Privacy: see the Terms and Privacy pages in the game menu.")
                 .Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
-            box.Text = txt;
             this.Controls.Add(box);
 
             Button decline = new Button();
@@ -201,12 +200,12 @@ namespace WhoTurnedZombie
                 "Shortcuts, the launcher and the game window are removed.", "Uninstall", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
             // Button2 (No) is the default, so pressing Enter keeps the player ID.
-            DialogResult progress = MessageBox.Show(this, "Also delete your player ID from this PC?" + Environment.NewLine + Environment.NewLine +
+            DialogResult removeAccount = MessageBox.Show(this, "Also delete your player ID from this PC?" + Environment.NewLine + Environment.NewLine +
                 "Choose No to keep it, so your gold and progress come back if you install again. " +
                 "Choose Yes only if you never want this account again.", "Uninstall", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
             // true deletes the player ID. Declining or closing this second box keeps it, and the
             // uninstall still goes ahead.
-            LauncherInfo.Uninstall(progress == DialogResult.Yes);
+            LauncherInfo.Uninstall(removeAccount == DialogResult.Yes);
             Uninstalled = true;
             MessageBox.Show(this, "Who Turned Zombie? was removed. Thanks for playing!", "Uninstall");
             // Closes with OK and Uninstalled set, so the caller can tell an uninstall apart from a

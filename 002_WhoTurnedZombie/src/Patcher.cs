@@ -117,8 +117,7 @@ namespace WhoTurnedZombie
                 else if (key == "launcher") remoteLauncher = val.Split('|');
                 else if (key == "app") apps.Add(val.Split('|'));
             }
-            int mine = MyBuild();
-            if (remoteBuild <= mine || remoteLauncher == null || remoteLauncher.Length != 3) return null;
+            if (remoteBuild <= MyBuild() || remoteLauncher == null || remoteLauncher.Length != 3) return null;
 
             // A new launcher only takes effect when the installed runtime is the
             // engine the release was built for.
