@@ -22,7 +22,7 @@ namespace WhoTurnedZombie
             base.OnLoad(e);
         }
 
-        private readonly string[] copy = new string[] {
+        private readonly string[] stepTexts = new string[] {
             "Installing Who Turned Zombie…",
             "Adding desktop and Start-menu shortcuts…",
             "Saving your server list…"
@@ -50,26 +50,23 @@ namespace WhoTurnedZombie
             banner.Image = BrandArt.MakeBanner(340, 620);
             Controls.Add(banner);
 
-            Label title = GoldLabel("WHO TURNED ZOMBIE?  ·  SETUP", 368, 22, 18f);
-            Controls.Add(title);
-            Label lead = MuteLabel("Somebody in this house wants your brains.", 370, 56);
-            Controls.Add(lead);
+            Controls.Add(GoldLabel("WHO TURNED ZOMBIE?  ·  SETUP", 368, 22, 18f));
+            Controls.Add(MuteLabel("Somebody in this house wants your brains.", 370, 56));
 
-            steps = new Label[copy.Length];
-            for (int i = 0; i < copy.Length; i++)
+            steps = new Label[stepTexts.Length];
+            for (int i = 0; i < stepTexts.Length; i++)
             {
-                steps[i] = MuteLabel("○  " + copy[i], 370, 100 + i * 32);
+                steps[i] = MuteLabel("○  " + stepTexts[i], 370, 100 + i * 32);
                 Controls.Add(steps[i]);
             }
 
             bar = new ProgressBar();
             bar.Location = new Point(370, 270);
             bar.Size = new Size(570, 16);
-            bar.Maximum = copy.Length;
+            bar.Maximum = stepTexts.Length;
             Controls.Add(bar);
 
-            Label addLbl = GoldLabel("ADD YOUR OWN SERVER", 368, 310, 12f);
-            Controls.Add(addLbl);
+            Controls.Add(GoldLabel("ADD YOUR OWN SERVER", 368, 310, 12f));
             Controls.Add(MuteLabel("Name", 370, 342));
             nameBox = Field(370, 364, 220);
             nameBox.Text = "Friend's house";
@@ -79,8 +76,8 @@ namespace WhoTurnedZombie
             urlBox.Text = "";
             Controls.Add(urlBox);
 
-            AddGhost("SAVE SERVER", 370, 410, 180, delegate { SaveServer(null, null); });
-            play = AddPlay("PLAY", 370, 470, 380, delegate { PlayNow(null, null); });
+            AddGhost("SAVE SERVER", 370, 410, 180, SaveServer);
+            play = AddPlay("PLAY", 370, 470, 380, PlayNow);
             play.Enabled = false;
             AddGhost("CLOSE", 760, 470, 180, delegate { Close(); });
 
@@ -108,7 +105,7 @@ namespace WhoTurnedZombie
         private void Advance(object sender, EventArgs e)
         {
             Timer t = (Timer)sender;
-            if (step >= copy.Length)
+            if (step >= stepTexts.Length)
             {
                 t.Stop();
                 play.Enabled = true;
@@ -126,14 +123,14 @@ namespace WhoTurnedZombie
                     GamePaths.LoadServers();
                     if (GamePaths.CanHost(root)) GamePaths.WriteServer(root, "local");
                 }
-                steps[step].Text = "●  " + copy[step];
+                steps[step].Text = "●  " + stepTexts[step];
                 steps[step].ForeColor = BrandArt.Slime;
                 bar.Value = step + 1;
             }
             catch (Exception ex)
             {
-                steps[step].Text = "×  " + copy[step];
-                steps[step].ForeColor = Color.FromArgb(255, 93, 93);
+                steps[step].Text = "×  " + stepTexts[step];
+                steps[step].ForeColor = BrandArt.Red;
                 status.Text = ex.Message;
             }
             step++;
