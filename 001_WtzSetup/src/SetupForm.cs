@@ -54,14 +54,14 @@ namespace WtzSetup
             AddCorner("—", W - 84, (s, a) => WindowState = FormWindowState.Minimized);
             AddCorner("×", W - 44, (s, a) => { if (!busy) Close(); });
 
-            Controls.Add(Text2(update ? "Already installed - this updates it. Your account and gold stay."
+            Controls.Add(TextLabel(update ? "Already installed - this updates it. Your account and gold stay."
                          : "Somebody in this house wants your brains.",
                   x, 196, cw, 11, FontStyle.Italic, Theme.Gold));
 
             string[] points = { "One click - no admin rights needed",
                                 "Desktop and Start menu shortcuts",
                                 "Remove anytime from Windows Settings > Apps" };
-            for (int i = 0; i < points.Length; i++) Controls.Add(Text2(points[i], x + 22, 236 + i * 28, cw - 22, 10.5f,
+            for (int i = 0; i < points.Length; i++) Controls.Add(TextLabel(points[i], x + 22, 236 + i * 28, cw - 22, 10.5f,
                   FontStyle.Regular, Theme.Paper));
 
             desktop = Check("Create a Desktop shortcut", x, 334);
@@ -89,7 +89,7 @@ namespace WtzSetup
             terms.LinkClicked += (s, a) => ShowTerms();
             Controls.Add(terms);
 
-            Label where = Text2("Installs to:  " + Installer.InstallDir(),
+            Label where = TextLabel("Installs to:  " + Installer.InstallDir(),
                   x, 386, cw, 8.5f, FontStyle.Regular, Theme.Muted);
             where.AutoEllipsis = true;
             Controls.Add(where);
@@ -101,7 +101,7 @@ namespace WtzSetup
             bar.Visible = false;
             Controls.Add(bar);
 
-            status = Text2("Tick \"I agree\" to install.",
+            status = TextLabel("Tick \"I agree\" to install.",
                   x, 415, cw, 9, FontStyle.Regular, Theme.SlimeLite);
             status.AutoEllipsis = true;
             Controls.Add(status);
@@ -118,7 +118,7 @@ namespace WtzSetup
             // clicking a button directly.
             AcceptButton = null; // Enter triggers OnInstall via KeyDown guard
 
-            Label ver = Text2("WTZ Launcher  ·  v1.0  ·  Ages 13+ (online play 18+)  ·  © 2026 Grimlight Games",
+            Label ver = TextLabel("WTZ Launcher  ·  v1.0  ·  Ages 13+ (online play 18+)  ·  © 2026 Grimlight Games",
                               x, 512, cw, 8, FontStyle.Regular, Theme.Muted);
             ver.AutoEllipsis = true;
             Controls.Add(ver);
@@ -467,7 +467,7 @@ namespace WtzSetup
             SendMessage(Handle, 0xA1, 0x2, 0);
         }
 
-        private Label Text2(string text, int x, int y, int w, float size, FontStyle style, Color color)
+        private Label TextLabel(string text, int x, int y, int w, float size, FontStyle style, Color color)
         {
             Label l = new Label();
             l.Text = text;
